@@ -11,7 +11,7 @@ namespace Garradex;
 public sealed class ApiClient : IDisposable {
  readonly HttpClient http;readonly DeviceStore device;readonly Trust trust;
  public ApiClient(DeviceStore store,Trust? verifier=null){http=new(new HttpClientHandler{AllowAutoRedirect=false}){BaseAddress=Origin,Timeout=TimeSpan.FromSeconds(45)};device=store;trust=verifier??new("BPH4Zh/nknNoK76MZW4EsxpUFYW7TdXWAMXhplkUWmKzlTnRx95aDkwdQlLyeWjC2WAyeGvfEndznG5JvZZXu2E=");}
- public static readonly Uri Origin=new("https://api.garradex.example");
+ public static readonly Uri Origin=new(Environment.GetEnvironmentVariable("GARRADEX_API")??"https://api.garradex.example");
  public void Dispose()=>http.Dispose();
  public bool SignedIn=>device.Credential is not null;
  /// <summary>
@@ -71,6 +71,7 @@ public static class ArchiveContents {
 public sealed class HubUpdater {
  readonly Trust trust=new("BPH4Zh/nknNoK76MZW4EsxpUFYW7TdXWAMXhplkUWmKzlTnRx95aDkwdQlLyeWjC2WAyeGvfEndznG5JvZZXu2E=");
  public const string HubExe="GARRADEX HUB.exe";public const string AgentExe="GARRADEX Agent.exe";
+ public static string ReleaseVersion(JsonElement release)=>JsonFields.S(release,"version");
  /// <summary>
  /// An existing version directory is re-verified rather than trusted. A new version is built in a
  /// uniquely named .tmp sibling and only moved into Versions once it has verified, so a failed or

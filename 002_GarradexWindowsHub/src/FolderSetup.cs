@@ -18,6 +18,7 @@ internal static class FolderSetup{
   // child must not count as success.
   if(process.ExitCode!=0||!Directory.Exists(Paths.Vst3)||!Directory.Exists(Paths.Clap))throw new IOException("Plugin folder setup did not finish.");
  }
+ public static Task PeriodicCheck()=>Task.Run(()=>{foreach(var folder in new[]{Paths.Vst3,Paths.Clap})if(Directory.Exists(folder))Package.CheckTree(folder);});
  public static void Create(string user){
   var sid=new SecurityIdentifier(user);
   if(!sid.IsAccountSid())throw new InvalidDataException("Invalid Windows account.");

@@ -197,10 +197,10 @@ public partial class MainWindow : Window
                 // The release is cloned so the click handler can use it after this render's
                 // catalog is gone.
                 var installSelected = selected.Clone();
-                // Version.Parse throws on tags it cannot read, such as ones with an rc suffix, and
-                // that would abort the render. A version equal to or below the installed one is
-                // offered as Repair.
-                var beta = JsonFields.S(installSelected, "channel") == "beta"; action.Content = current == null ? (beta ? "Install beta" : "Install") : (Version.Parse(JsonFields.S(installSelected, "version")) > Version.Parse(current.Version) ? "Update" : "Repair");
+                // A version equal to or below the installed one is offered as Repair. A tag that
+                // Version cannot read, such as one with an rc suffix, is compared as text instead:
+                // Update where the tags differ, Repair where they are equal.
+                var beta = JsonFields.S(installSelected, "channel") == "beta"; var offered = JsonFields.S(installSelected, "version"); action.Content = current == null ? (beta ? "Install beta" : "Install") : (Version.TryParse(offered, out var offeredVersion) && Version.TryParse(current.Version, out var installedVersion) ? offeredVersion > installedVersion : offered != current.Version) ? "Update" : "Repair";
                 action.Click += async (_, _) => await Work(async () => {
                     // FolderSetup.Request runs before every install so the prepared files can be
                     // placed without an administrator prompt.
