@@ -55,8 +55,9 @@ public class CoreTests {
         Setup.Fresh();
         var folder = Path.Combine(Paths.App, "tree", "inner");
         Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "plugin.dll"), "x");
         Package.CheckTree(Path.GetDirectoryName(folder)!);
-        File.CreateSymbolicLink(Path.Combine(folder, "link"), Setup.Root);
+        File.CreateSymbolicLink(Path.Combine(folder, "link.dll"), Path.Combine(folder, "plugin.dll"));
         Assert.Throws<IOException>(() => Package.CheckTree(Path.GetDirectoryName(folder)!));
     }
 
