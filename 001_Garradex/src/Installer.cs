@@ -11,10 +11,10 @@ public sealed class Installer {
  public string[] CompletePrepared(){
   using var _=new InstallLock();if(!Directory.Exists(Prepared))return [];var lines=new List<string>();
   foreach(var folder in Directory.GetDirectories(Prepared)){
-   var m=trust.Manifest(File.ReadAllText(Path.Combine(folder,"release.jwt")),false);
+   var m=trust.Manifest(File.ReadAllText(Path.Combine(folder,"release.jwt")),false);var product=JsonFields.S(m,"product_id");var version=JsonFields.S(m,"version");
    foreach(var(source,target)in new[]{(Path.Combine(folder,"VST3"),Paths.Vst3),(Path.Combine(folder,"CLAP"),Paths.Clap)})if(Directory.Exists(source))foreach(var file in Directory.GetFiles(source,"*",SearchOption.AllDirectories)){var destination=Path.Combine(target,Path.GetRelativePath(source,file));Directory.CreateDirectory(Path.GetDirectoryName(destination)!);File.Move(file,destination,true);}
-   var installed=InstalledProducts();installed[JsonFields.S(m,"product_id")]=new(JsonFields.S(m,"version"));Paths.Atomic(Installed,JsonSerializer.SerializeToUtf8Bytes(installed));
-   Directory.Delete(folder,true);lines.Add($"{JsonFields.S(m,"product_id")} {JsonFields.S(m,"version")} is installed.");
+   var installed=InstalledProducts();installed[product]=new(version);Paths.Atomic(Installed,JsonSerializer.SerializeToUtf8Bytes(installed));
+   Directory.Delete(folder,true);lines.Add($"{product} {version} is installed.");
   }
   return [..lines];
  }
