@@ -15,8 +15,8 @@ public partial class App:Application {
    // active directory.
    var current=Path.GetFullPath(AppContext.BaseDirectory).TrimEnd(Path.DirectorySeparatorChar);
    if(active!=null&&current!=active){HubUpdater.Start(Path.Combine(active,"GARRADEX HUB.exe"));Shutdown();return;}
-  }catch(Exception ex){MessageBox.Show(ex.Message,"GARRADEX HUB");}
-  // Also reached after a caught startup error, so the window still opens.
+  }catch(Exception ex){MessageBox.Show(ex.Message,"GARRADEX HUB");if(e.Args.Length==2&&e.Args[0]=="--setup-directories"){Shutdown(1);return;}}
+  // Also reached after a caught startup error outside folder setup, so the window still opens.
   new MainWindow().Show();
  }
 }
