@@ -15,7 +15,7 @@ public partial class App:Application {
    // BaseDirectory ends with a separator; trimming it lets the same folder compare equal to the
    // active directory.
    var current=Path.GetFullPath(AppContext.BaseDirectory).TrimEnd(Path.DirectorySeparatorChar);
-   if(active!=null&&current!=active){HubUpdater.Start(Path.Combine(active,"GARRADEX HUB.exe"));Shutdown();return;}
+   if(active!=null&&current!=active){HubUpdater.Start(Path.Combine(active,HubUpdater.HubExe));Shutdown();return;}
   }catch(Exception ex){MessageBox.Show(ex.Message,"GARRADEX HUB");if(setup){Shutdown(1);return;}}
   // Also reached after a caught startup error outside folder setup, so the window still opens.
   new MainWindow().Show();

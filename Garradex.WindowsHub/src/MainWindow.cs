@@ -119,7 +119,7 @@ public partial class MainWindow : Window
         // The new agent is started with --handoff before the activation script, and the window
         // then closes so the running files can be replaced.
         var script = updater.Activate(prepared);
-        HubUpdater.Start(Path.Combine(prepared, "GARRADEX Agent.exe"), "--handoff");
+        HubUpdater.Start(Path.Combine(prepared, HubUpdater.AgentExe), "--handoff");
         HubUpdater.Start(script);
         Close();
     });
