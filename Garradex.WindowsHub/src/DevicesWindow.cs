@@ -60,7 +60,7 @@ public sealed class DevicesWindow : Window{
     // Defaults to No so that pressing Enter does not remove a device. Removing the current device
     // closes the window before any reload, because that removal signs the user out. The status
     // text is set after the reload because Load overwrites it.
-    remove.Click+=async(_,_)=>{var verb=isCurrent?"Remove this device and sign out here?":"Remove "+name+" from your account?";if(MessageBox.Show(this,verb,"Remove device",MessageBoxButton.YesNo,MessageBoxImage.Question,MessageBoxResult.No)!=MessageBoxResult.Yes)return;rows.IsEnabled=refresh.IsEnabled=false;try{await api.RemoveDevice(id,isCurrent);if(isCurrent){Close();return;}await Load();status.Text=name+" was removed.";}catch(Exception e){status.Text=e.Message;}finally{rows.IsEnabled=refresh.IsEnabled=api.SignedIn;}};
+    remove.Click+=async(_,_)=>{var question=isCurrent?"Remove this device and sign out here?":"Remove "+name+" from your account?";if(MessageBox.Show(this,question,"Remove device",MessageBoxButton.YesNo,MessageBoxImage.Question,MessageBoxResult.No)!=MessageBoxResult.Yes)return;rows.IsEnabled=refresh.IsEnabled=false;try{await api.RemoveDevice(id,isCurrent);if(isCurrent){Close();return;}await Load();status.Text=name+" was removed.";}catch(Exception e){status.Text=e.Message;}finally{rows.IsEnabled=refresh.IsEnabled=api.SignedIn;}};
    }
    // Both finally blocks re-enable controls only while the client is still signed in.
    status.Text=active.Length==0?"No active devices.":"";

@@ -100,14 +100,12 @@ public partial class MainWindow : Window
         }
         await Work(async () =>
         {
-            // This local device is the sign-in response passed on to Finish. It is not the
-            // DeviceStore field it hides.
-            var device = await api.Begin(closing.Token);
+            var authorization = await api.Begin(closing.Token);
             StatusText.Text = "Finish signing in through your browser.";
-            ApiClient.OpenBrowser(JsonFields.S(device, "verification_uri_complete"));
+            ApiClient.OpenBrowser(JsonFields.S(authorization, "verification_uri_complete"));
             // Finish keeps polling until sign-in completes or the window closes. Refresh runs
             // after Work either way, so a failed sign-in still redraws.
-            await api.Finish(device, closing.Token);
+            await api.Finish(authorization, closing.Token);
         });
         await Refresh();
     }
@@ -116,19 +114,19 @@ public partial class MainWindow : Window
         if (!hubRelease.HasValue) return;
         StatusText.Text = "Downloading and verifying the HUB update…";
         var prepared = await updater.Prepare(api, hubRelease.Value, closing.Token);
-        // The new agent is started with --handoff before the activation script, and the window
+        // The new agent is started with --handoff before the activated HUB, and the window
         // then closes so the running files can be replaced.
-        var script = updater.Activate(prepared);
+        var executable = updater.Activate(prepared);
         HubUpdater.Start(Path.Combine(prepared, HubUpdater.AgentExe), "--handoff");
-        HubUpdater.Start(script);
+        HubUpdater.Start(executable);
         Close();
     });
     private async void RollbackClick(object sender, RoutedEventArgs e) => await Work(async () =>
     {
-        // Rollback only yields a script, and this window closes so the script can swap the files
-        // back.
-        var script = await Task.Run(updater.Rollback);
-        HubUpdater.Start(script);
+        // Rollback only yields the restored HUB executable, and this window closes so that HUB
+        // takes over.
+        var executable = await Task.Run(updater.Rollback);
+        HubUpdater.Start(executable);
         Close();
     });
     private async void FoldersClick(object sender, RoutedEventArgs e) => await Work(async () =>
@@ -155,7 +153,7 @@ public partial class MainWindow : Window
     private void Render(JsonElement catalog)
     {
         Products.Children.Clear();
-        var installed = Installer.InstalledProducts(); var plugins = catalog.GetProperty("releases").EnumerateArray().ToArray();
+        var installed = Installer.InstalledProducts(); var catalogReleases = catalog.GetProperty("releases").EnumerateArray().ToArray();
         AccessText.Text = "Your account is connected."; AccessIcon.Visibility = Visibility.Collapsed; AccessOffer.Visibility = Visibility.Collapsed;
         if (catalog.TryGetProperty("subscription_offer", out var subscriptionOffer) && subscriptionOffer.ValueKind == JsonValueKind.Object)
         { accessOffer = JsonFields.S(subscriptionOffer, "purchase_url"); AccessOffer.Visibility = Visibility.Visible; }
@@ -181,7 +179,7 @@ public partial class MainWindow : Window
             var body = new StackPanel { Margin = new(0, 18, 12, 18) }; Grid.SetColumn(body, 2); row.Children.Add(body);
             body.Children.Add(new TextBlock { Text = JsonFields.S(product, "name"), FontWeight = FontWeights.Bold, FontSize = 17 });
             body.Children.Add(new TextBlock { Text = slug switch { "t808-spectrace" => "Analyzer", "t808-venom" => "Hybrid synth", "t808-bandshift" => "Equalizer", "t808-lowlight" => "Bass alignment", "t808-mirrorforce" => "Reference A/B", "t808-phantom" => "Multi-effect", "t808-groovecut" => "Loop control", "t808-contortion" => "Distortion", "t808-parallax" => "Filter", "t808-nightpress" => "Compressor", _ => "Plugin" }, Foreground = accent, Margin = new(0, 4, 0, 0) });
-            var releases = plugins.Where(r => JsonFields.S(r, "product_id") == id).ToArray();
+            var releases = catalogReleases.Where(r => JsonFields.S(r, "product_id") == id).ToArray();
             // The stable channel is preferred. Otherwise the first release listed for the product
             // is used, which may be beta.
             var selected = releases.FirstOrDefault(r => JsonFields.S(r, "channel") == "stable"); if (selected.ValueKind == JsonValueKind.Undefined) selected = releases.FirstOrDefault();
