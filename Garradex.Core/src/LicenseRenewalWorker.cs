@@ -60,9 +60,9 @@ public sealed class LicenseRenewalWorker {
 
     static DateTimeOffset? ReadLastSuccess(string directory) {
         try {
-            using var profile = JsonDocument.Parse(File.ReadAllBytes(Path.Combine(directory, "license-renewal-status.json")));
-            return profile.RootElement.ValueKind == JsonValueKind.Object
-                && profile.RootElement.TryGetProperty("last_success", out var success)
+            using var status = JsonDocument.Parse(File.ReadAllBytes(Path.Combine(directory, "license-renewal-status.json")));
+            return status.RootElement.ValueKind == JsonValueKind.Object
+                && status.RootElement.TryGetProperty("last_success", out var success)
                 && success.ValueKind == JsonValueKind.String
                 && success.TryGetDateTimeOffset(out var value) ? value : null;
         } catch (IOException) { } catch (UnauthorizedAccessException) { } catch (JsonException) { }
